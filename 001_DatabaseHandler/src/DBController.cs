@@ -15,7 +15,7 @@ namespace DatabaseHandler
     /// Single shared instance; every data method serializes on one static lock because all of them
     /// share one SqlConnection, which cannot run two commands at once.
     /// </summary>
-    public class DBController : BaseTests, TestRevisions, Calibrations, Results
+    public class DBController : BaseTests, TestRevisions, Calibrations, Results, Guides
     {
         private SqlConnection dbConnection;
 
@@ -241,6 +241,7 @@ namespace DatabaseHandler
                                 {
                                     cmd = new SqlCommand("INSERT INTO Devices(SerialNumber,ProcessorID,CreationTime) VALUES(@SerialNumber,@ProcessorID,@CreationTime) SELECT SCOPE_IDENTITY() as Id", dbConnection);
                                     cmd.Parameters.AddWithValue("@CreationTime", testResult.Header.TestTime);
+                                    cmd.Parameters.AddWithValue("@ProcessorID", DBNull.Value);
 
                                     if (String.IsNullOrEmpty(testResult.Header.SerialNumber))
                                     {
@@ -264,8 +265,6 @@ namespace DatabaseHandler
                             }
                         }
 
-                        // @vacuumRevRef is never given a value, so as written ExecuteScalar throws
-                        // and the outer catch returns -2.
                         SqlCommand createResult = new SqlCommand("INSERT INTO VacuumTestResults(DeviceRef,VacuumRevRef,Result,TestDate,FTDISerial) VALUES(@deviceRef,@vacuumRevRef,@result,@testDate,@ftdiSerial) SELECT SCOPE_IDENTITY() as Id", dbConnection);
                         if (deviceRef > 0)
                         {
@@ -276,6 +275,7 @@ namespace DatabaseHandler
                             createResult.Parameters.AddWithValue("@DeviceRef", DBNull.Value);
                         }
 
+                        createResult.Parameters.AddWithValue("@vacuumRevRef", testResult.Header.UsedTest.Id);
                         createResult.Parameters.AddWithValue("@result", testResult.Result.ToString());
                         createResult.Parameters.AddWithValue("@testDate", testResult.Header.TestTime);
                         createResult.Parameters.AddWithValue("@ftdiSerial", testResult.Header.FTDI);

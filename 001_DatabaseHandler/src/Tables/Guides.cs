@@ -5,8 +5,7 @@ using System.Collections.ObjectModel;
 namespace DatabaseHandler.Tables
 {
     /// <summary>
-    /// Setup and finishing steps per revision; DBController has these methods but does not list
-    /// this interface.
+    /// Setup and finishing steps per revision.
     /// </summary>
     public interface Guides
     {

@@ -6,8 +6,8 @@ namespace Model.Local
     public enum AppStatus
     {
         NoPower,
-        CalibrationNotFound,
-        FTDINotFound,
-        Offline,
+        NoCalibration,
+        NoDevice,
+        NoDatabase,
     }
 }

@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight;
 using System;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-using System.Windows.Controls;
 
 namespace Model.Test.Result
 {
