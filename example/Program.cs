@@ -102,12 +102,15 @@ namespace Example
         /// <summary>
         /// Waits for the controller's cycle to find an adapter and its calibration. An adapter
         /// whose flash holds none is given the current calibration, as the service screen does.
+        /// Each scan raises "GetSerials" and the calibration step of a cycle runs before the next
+        /// scan, so a state counts once a scan has followed it.
         /// </summary>
         private static FTDIOutputter WaitForCalibratedAdapter()
         {
             LocalSettings local = Settings.Instance.Local;
+            int scans = 0, seenAt = int.MaxValue;
+            FTDIController.Instance.PropertyChanged += (s, e) => { if (e.PropertyName == "GetSerials") scans++; };
             string shown = null;
-            bool written = false;
             Stopwatch sw = Stopwatch.StartNew();
             while (sw.Elapsed.TotalSeconds < AdapterTimeoutSeconds)
             {
@@ -116,21 +119,23 @@ namespace Example
                     Console.WriteLine("status: [" + (shown = status) + "]");
 
                 FTDIOutputter outputter = FTDIController.Instance.FTDIOutputters.FirstOrDefault();
-                if (outputter != null && !written && (local.Status.Contains(AppStatus.NoDatabase) || local.Status.Contains(AppStatus.NoCalibration)))
+                if (outputter != null && seenAt == int.MaxValue)
+                    seenAt = scans;
+
+                if (outputter != null && scans > seenAt)
                 {
+                    if (FTDIController.Instance.GetFTDIBySerial(local.CalibrationSetting.FTDISerialNumber) != null && local.Status.Count == 0)
+                    {
+                        Console.WriteLine("adapter " + outputter.Serial + " calibrated, 1 mb = " + local.CalibrationSetting._1mb);
+                        return outputter;
+                    }
+
                     using (MemoryStream ms = new MemoryStream())
                     {
                         new XmlSerializer(typeof(Calibration)).Serialize(ms, new Calibration(local.CalibrationSetting) { FTDISerialNumber = outputter.Serial });
-                        written = outputter.WriteToFlash(ms.ToArray());
-                        Console.WriteLine("calibration written to the flash of " + outputter.Serial + ": " + written);
+                        Console.WriteLine("calibration written to the flash of " + outputter.Serial + ": " + outputter.WriteToFlash(ms.ToArray()));
                     }
-                }
-
-                outputter = FTDIController.Instance.GetFTDIBySerial(local.CalibrationSetting.FTDISerialNumber);
-                if (outputter != null && local.Status.Count == 0)
-                {
-                    Console.WriteLine("adapter " + outputter.Serial + " calibrated, 1 mb = " + local.CalibrationSetting._1mb);
-                    return outputter;
+                    seenAt = scans;
                 }
                 Thread.Sleep(200);
             }

@@ -28,7 +28,6 @@ namespace SqlServerStandIn
 
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // Latin1_General_CI_AS
         static readonly DateTime Epoch = new DateTime(1900, 1, 1);
-        static readonly bool Trace = Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1";
 
         readonly Stream stream;
         readonly Engine engine;
@@ -45,8 +44,6 @@ namespace SqlServerStandIn
         {
             while (ReadMessage(out byte type, out byte[] message))
             {
-                if (Trace)
-                    Console.Error.WriteLine("<- type " + type + ": " + BitConverter.ToString(message.Take(512).ToArray()));
                 var reply = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
                 try
                 {
