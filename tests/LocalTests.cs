@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
@@ -85,6 +86,25 @@ namespace Tests
 
             Assert.Null(BinarySerializer.Instance.Load<LocalSettings>(folder, Settings.SettingsFileName));
             Assert.NotEmpty(Station.LogLines("BinSerializer Load (Model.Local.LocalSettings)"));
+
+            BinarySerializer.Instance.Save(folder, Settings.SettingsFileName, new OtherData());
+            Assert.Null(BinarySerializer.Instance.Load<LocalSettings>(folder, Settings.SettingsFileName));
+            Assert.False(OtherData.Built);
+        }
+
+        /// <summary>
+        /// A type that is no part of the settings; it notes when the formatter builds it.
+        /// </summary>
+        [Serializable]
+        public class OtherData : ISerializable
+        {
+            public static bool Built;
+
+            public OtherData() { }
+
+            protected OtherData(SerializationInfo info, StreamingContext context) { Built = true; }
+
+            public void GetObjectData(SerializationInfo info, StreamingContext context) { }
         }
 
         [Fact]
@@ -216,6 +236,12 @@ namespace Tests
             XElement measurement = Assert.Single(root.Element("Measurements").Elements("Measurement"));
             Assert.Equal("-60", (string)measurement.Attribute("MBValue"));
             Assert.True(File.Exists(Settings.LocalVacuumResultsPath + day + "_" + name));
+
+            string blocked = Station.NewFolder() + "file";
+            File.WriteAllText(blocked, "");
+            Settings.LocalVacuumResultsPath = blocked + "/";
+            XmlSer.Instance.Serialize(result);
+            Assert.True(Station.WaitFor(() => Station.LogLines("XmlSer Serialize").Any(l => l.Contains(blocked))));
         }
     }
 }

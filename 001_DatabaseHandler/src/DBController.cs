@@ -64,9 +64,10 @@ namespace DatabaseHandler
         public bool Connect(string cs = null)
         {
             // With no string the current connection is kept as is and only its state is reported.
-            // A new string replaces the field without closing the old connection.
+            // A new string closes the old connection and replaces it.
             if (cs != null)
             {
+                dbConnection.Dispose();
                 dbConnection = new SqlConnection(cs);
                 // Open throws on failure; the exception is not caught here.
                 dbConnection.Open();
@@ -451,7 +452,8 @@ namespace DatabaseHandler
                         SqlCommand cmd = new SqlCommand("Update VacuumTests SET Name=@name,VacuumImage=@image,CreationTime=@creationTime where Id = @id", dbConnection);
                         cmd.Parameters.AddWithValue("@id", vacuumTest.Id);
                         cmd.Parameters.AddWithValue("@name", vacuumTest.Name);
-                        cmd.Parameters.AddWithValue("@creationTime", vacuumTest.LastEdit);
+                        // As in CreateVacuumTest, an unset LastEdit becomes the current time, so no year-1 date reaches the column.
+                        cmd.Parameters.AddWithValue("@creationTime", vacuumTest.LastEdit != default(DateTime) ? vacuumTest.LastEdit : DateTime.Now);
 
                         if (vacuumTest.Img == null)
                         {

@@ -1,7 +1,12 @@
 namespace LocalDataHandler
 {
     using System;
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
     using System.IO;
+    using System.Linq;
+    using System.Reflection;
+    using System.Runtime.Serialization;
     using System.Runtime.Serialization.Formatters.Binary;
     using LogHandler;
 
@@ -145,6 +150,7 @@ namespace LocalDataHandler
                 {
                     fileStream = File.Open(path + filename, FileMode.Open);
                     BinaryFormatter binaryFormatter = new BinaryFormatter();
+                    binaryFormatter.Binder = new DataBinder(typeof(T));
                     T obj = (T)binaryFormatter.Deserialize(fileStream);
                     fileStream.Close();
                     return obj;
@@ -161,6 +167,58 @@ namespace LocalDataHandler
             }
 
             return default(T);
+        }
+
+        #endregion
+
+        #region Binder
+
+        /// <summary>
+        /// Lets Load build only the types the saved data is made of: those of the loaded type's
+        /// own assembly (or its item type's), their lists and arrays, primitives, strings and Guids.
+        /// A file holding any other type fails to load before that type is built.
+        /// </summary>
+        private sealed class DataBinder : SerializationBinder
+        {
+            private readonly Assembly dataAssembly;
+
+            public DataBinder(Type type)
+            {
+                while (type.IsGenericType)
+                {
+                    type = type.GetGenericArguments()[0];
+                }
+
+                this.dataAssembly = type.Assembly;
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!this.IsDataType(type))
+                {
+                    throw new SerializationException("Type not allowed in a data file: " + type);
+                }
+
+                return type;
+            }
+
+            private bool IsDataType(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return this.IsDataType(type.GetElementType());
+                }
+
+                if (type.IsGenericType)
+                {
+                    // ObservableCollection's nested monitor is stored with the collection.
+                    Type definition = (type.DeclaringType ?? type).GetGenericTypeDefinition();
+                    return (definition == typeof(List<>) || definition == typeof(ObservableCollection<>)) && type.GetGenericArguments().All(this.IsDataType);
+                }
+
+                return type.Assembly == this.dataAssembly || type.IsPrimitive || type == typeof(string) || type == typeof(Guid) || type == typeof(DateTime) || type == typeof(TimeSpan);
+            }
         }
 
         #endregion

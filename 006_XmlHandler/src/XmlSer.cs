@@ -1,4 +1,5 @@
 using System;
+using LogHandler;
 using Model;
 using Model.Test;
 using Model.Test.Result;
@@ -116,13 +117,15 @@ namespace XmlHandler
                     XDocument beFile = new XDocument(new XElement("Root", header, measurements));
 
                     beFile.Save(fileNameInDateFolder + fileName);
-                    // When the shared folder is missing, this second save targets a date folder
-                    // that was never created there.
-                    beFile.Save(fileNameInDateFolder2 + fileName);
+                    // The second copy only goes where the shared folder exists.
+                    if (Directory.Exists(fileNameInDateFolder2))
+                    {
+                        beFile.Save(fileNameInDateFolder2 + fileName);
+                    }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    ErrorLog.Instance.Log("XmlSer Serialize: " + ex, false);
                 }
             }
         }

@@ -66,22 +66,25 @@ namespace FTDIHandler.Outputter
                     // Close is called first so a reused handle does not stay open when the serial
                     // number is opened.
                     ftdi.Close(); //if already open? close
+                    // Each step runs only while the ones before it succeeded, so the first
+                    // failure is the status kept.
                     result = ftdi.OpenBySerialNumber(Serial);
-                    result = ftdi.SetBaudRate(s.BaudRate);
-                    result = ftdi.SetDataCharacteristics(s.Databits, s.Stopbits, s.Parity);
-                    result = ftdi.SetFlowControl(s.FlowControl, 0, 0);
-                    result = ftdi.SetLatency(s.Latency);
-                    result = ftdi.SetRTS(s.RTS);
-                    result = ftdi.SetDTR(s.DTR);
-                    result = ftdi.SetTimeouts(s.Timeout, s.Timeout);
+                    if (result == FTDI.FT_STATUS.FT_OK) result = ftdi.SetBaudRate(s.BaudRate);
+                    if (result == FTDI.FT_STATUS.FT_OK) result = ftdi.SetDataCharacteristics(s.Databits, s.Stopbits, s.Parity);
+                    if (result == FTDI.FT_STATUS.FT_OK) result = ftdi.SetFlowControl(s.FlowControl, 0, 0);
+                    if (result == FTDI.FT_STATUS.FT_OK) result = ftdi.SetLatency(s.Latency);
+                    if (result == FTDI.FT_STATUS.FT_OK) result = ftdi.SetRTS(s.RTS);
+                    if (result == FTDI.FT_STATUS.FT_OK) result = ftdi.SetDTR(s.DTR);
+                    if (result == FTDI.FT_STATUS.FT_OK) result = ftdi.SetTimeouts(s.Timeout, s.Timeout);
                 }
             }
             catch (Exception ex)
             {
                 ErrorLog.Instance.Log("FTDIOutputter: " + ex, false);
+                result = FTDI.FT_STATUS.FT_DEVICE_NOT_OPENED;
             }
-            // Only the last call's status decides this, and an exception leaves it at FT_OK. A
-            // null serial also leaves Initiated true even though nothing was opened.
+            // A failed step or an exception leaves the port uninitiated. A null serial leaves
+            // Initiated true even though nothing was opened.
             Initiated = (result == FTDI.FT_STATUS.FT_OK);
         }
 
